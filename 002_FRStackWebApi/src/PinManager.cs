@@ -56,7 +56,7 @@ internal sealed class PinManager
 			if ((Controller == null) && !string.IsNullOrEmpty(drvr))
 			{
 				var dLib = new RaspberryPi3Driver();
-				Controller = new GpioController(PinNumberingScheme.Logical, dLib);
+				Controller = new GpioController(dLib);
 				OpenedPins = new List<int>();
 				// Pins have to be opened and configured before the transmit pin checks below,
 				// because those checks require an opened pin of the right mode.

@@ -1,9 +1,7 @@
 using System;
 using System.IO.Ports;
 using System.Net.Sockets;
-using FRStackRadio;
 using System.Device.Gpio;
-using FlexLib;
 using System.Text.Json;
 
 internal sealed class StrictPeakTracker

@@ -9,12 +9,8 @@ using Microsoft.Extensions.Hosting;
 using FRStackWebApi.Services;
 using Newtonsoft.Json.Serialization;
 
-using TCIfc;
-using FRStackWebApi.TCI;
-using FRStackWebApi.Rotor;
 using FRStackWebApi;
 using FRStackWebApi.SPE;
-using FRStackWebApi.ANTENNA;
 using FRStackWebApi.UDP;
 using FRStackWebApi.STEPPIR;
 using System.Net.WebSockets;
@@ -46,10 +42,6 @@ namespace FRStackWebApi
             // Dependency-injectors singletons must be added BEFORE using the 
             // dependency-injector in a service construtor.
             services.AddSingleton(typeof(SvcConfigOptions), svcConfig);
-
-            services.AddSingleton(typeof(ISPEAmplifier), typeof(SPEAmplifier));
-            services.AddSingleton(typeof(SvcData));
-            services.AddSingleton(typeof(FDXProtection));
 
             // Both register ISteppIR. Resolving a single ISteppIR yields the last one (SteppIR2),
             // while IEnumerable<ISteppIR> yields both in registration order.

@@ -12,13 +12,15 @@ namespace FRStackWebApi.STEPPIR;
 /// <summary>
 /// This is the class that handles the SteppIR controls. 
 /// </summary>
-public class SteppIR : ISteppIR, INotifyPropertyChanged, IDisposable
+public class SteppIRBase : ISteppIR, INotifyPropertyChanged, IDisposable
 {
     // SVC Config
     private SerialPort? comport;
     private bool txInhibitSetByMe = false;
-    private SvcConfigOptions svcConfig;
-    private readonly ILogger<SteppIR> _logger;
+    protected SvcConfigOptions svcConfig;
+    protected ILogger _logger;
+    public int ID;
+    public static SteppIRBase Instance1, Instance2;
     // runtime vars
     bool waitingForStatus = false;
     bool isFrstackTrackManual = false;
@@ -45,14 +47,11 @@ public class SteppIR : ISteppIR, INotifyPropertyChanged, IDisposable
 
     #region CONSTRUCTION
 
-    public SteppIR(SvcConfigOptions config, ILogger<SteppIR> logger)
+    protected SteppIRBase()
     {
-        svcConfig = config;
-        _logger = logger;
-        LoadConfig();
     }
 
-    ~SteppIR()
+    ~SteppIRBase()
     {
         Close();
     }
@@ -237,7 +236,7 @@ public class SteppIR : ISteppIR, INotifyPropertyChanged, IDisposable
     /// <summary>
     /// Fields are written in the same order ParseConfig reads them.
     /// </summary>
-    public string MakeConfig(ISteppIR.SIrCom cfg) => $@"{cfg.port}{BuildConfig.di(1113496112)}{cfg.baudRate}{BuildConfig.di(1113496112)}{cfg.parity}{BuildConfig.di(1113496112)}{cfg.stopBits}{BuildConfig.di(1113496112)}{cfg.followAnt}{BuildConfig.di(1113496112)}{cfg.enabled}{BuildConfig.di(1113496112)}{cfg.syncManual}{BuildConfig.di(1113496112)}{cfg.antTxInhibit}{BuildConfig.di(1113496112)}{cfg.antType}";
+    public static string MakeConfig(ISteppIR.SIrCom cfg) => $@"{cfg.port}{BuildConfig.di(1113496112)}{cfg.baudRate}{BuildConfig.di(1113496112)}{cfg.parity}{BuildConfig.di(1113496112)}{cfg.stopBits}{BuildConfig.di(1113496112)}{cfg.followAnt}{BuildConfig.di(1113496112)}{cfg.enabled}{BuildConfig.di(1113496112)}{cfg.syncManual}{BuildConfig.di(1113496112)}{cfg.antTxInhibit}{BuildConfig.di(1113496112)}{cfg.antType}";
 
     public void LoadConfig()
     {

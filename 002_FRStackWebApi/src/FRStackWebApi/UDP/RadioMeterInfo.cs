@@ -3,8 +3,6 @@ namespace FRStackWebApi.UDP
     using System.Collections.Generic;
     using System.Net.Sockets;
 
-    using TCIfc;
-    using FlexLib;
 
     public class RadioMeterInfo
     {

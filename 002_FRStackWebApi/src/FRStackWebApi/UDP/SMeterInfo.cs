@@ -2,8 +2,6 @@ namespace FRStackWebApi.UDP
 {
     using System.Net.Sockets;
 
-    using TCIfc;
-    using FlexLib;
 
     public class SMeter
     {

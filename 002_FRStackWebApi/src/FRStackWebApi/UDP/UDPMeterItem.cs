@@ -2,8 +2,6 @@ namespace FRStackWebApi.UDP
 {
     using System.Net.Sockets;
 
-    using FlexLib;
-    using TCIfc;
 
     public class UDPMeterItem
     {
