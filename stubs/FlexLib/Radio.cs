@@ -162,8 +162,8 @@ public class Radio
             case "transmit" when fields.TryGetValue("inhibit", out string inhibit):
                 txInhibit = inhibit == "1";
                 break;
-            case "amplifier" when words.Length > 2:
-                AmplifierStatus(words[1], words[2] == "removed", fields);
+            case "amplifier" when words.Length > 1:
+                AmplifierStatus(words[1], words.Length > 2 && words[2] == "removed", fields);
                 break;
             case "meter":
                 MeterStatus(words, fields);
@@ -200,14 +200,13 @@ public class Radio
             ActiveAmplifier = null;
             AmplifierRemoved?.Invoke(amp);
         }
-        else if (fields.TryGetValue("serial_num", out string serial))
+        else if (amp?.Handle == handle)
         {
-            if (amp?.Handle == handle)
-            {
-                amp.SerialNumber = serial;
-                return;
-            }
-            ActiveAmplifier = new Amplifier(handle, serial);
+            amp.SerialNumber = fields.GetValueOrDefault("serial_num", amp.SerialNumber);
+        }
+        else
+        {
+            ActiveAmplifier = new Amplifier(handle, fields.GetValueOrDefault("serial_num"));
             AmplifierAdded?.Invoke(ActiveAmplifier);
         }
     }

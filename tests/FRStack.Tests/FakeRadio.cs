@@ -92,8 +92,50 @@ public sealed class FakeRadio : IDisposable
     }
 }
 
+/// <summary>A UDP listener on a free loopback port.</summary>
+public sealed class UdpListener : IDisposable
+{
+    readonly UdpClient udp = new(new IPEndPoint(IPAddress.Loopback, 0));
+
+    public int Port => ((IPEndPoint)udp.Client.LocalEndPoint).Port;
+    public readonly List<string> Seen = new();
+
+    /// <summary>The next packet, or null after the wait.</summary>
+    public string Next(int ms = 5000)
+    {
+        udp.Client.ReceiveTimeout = ms;
+        try
+        {
+            IPEndPoint from = null;
+            string packet = Encoding.UTF8.GetString(udp.Receive(ref from));
+            Seen.Add(packet);
+            return packet;
+        }
+        catch (SocketException)
+        {
+            return null;
+        }
+    }
+
+    public void Dispose() => udp.Dispose();
+}
+
 public static class Wait
 {
+    /// <summary>Takes messages from next (null: none yet) until one matches.</summary>
+    public static string For(Func<int, string> next, Func<string, bool> match, string what, int ms = 5000)
+    {
+        DateTime end = DateTime.Now.AddMilliseconds(ms);
+        while (DateTime.Now < end)
+        {
+            string message = next((int)Math.Max(1, (end - DateTime.Now).TotalMilliseconds));
+            if (message != null && match(message))
+                return message;
+        }
+        Assert.Fail("timed out waiting for " + what);
+        return null;
+    }
+
     public static void Until(Func<bool> condition, string what, int ms = 5000)
     {
         DateTime end = DateTime.Now.AddMilliseconds(ms);

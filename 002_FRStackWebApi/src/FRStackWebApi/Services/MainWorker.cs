@@ -64,7 +64,9 @@ namespace FRStackWebApi.Services
                 {
                     try
                     {
-                        _meterService.UDPSend();
+                        // The meter sends share one lock: a web socket takes one send at a time.
+                        lock (_smeters)
+                            _meterService.UDPSend();
                         Radio radio = _radio;
                         if (radio != null && radio.Connected && (PinManager.Instance.PttPin >= 0 || PinManager.Instance.MoxOutPin >= 0))
                             PinManager.Instance.SyncRadioMox(radio);
@@ -73,7 +75,8 @@ namespace FRStackWebApi.Services
                             nextSecond = DateTime.Now.AddSeconds(1);
                             foreach (Slice slice in radio.SliceList)
                                 OnSliceChanged(slice);
-                            _meterService.UDPSmeterSend(_smeters);
+                            lock (_smeters)
+                                _meterService.UDPSmeterSend(_smeters);
                         }
                     }
                     catch (Exception ex)
@@ -94,7 +97,7 @@ namespace FRStackWebApi.Services
 
         private void OnRadioAdded(Radio radio)
         {
-            lock (_smeters)
+            lock (this)
             {
                 if (_radio != null)
                     return;
@@ -136,12 +139,15 @@ namespace FRStackWebApi.Services
 
         private void OnSMeter(Slice slice, float dbm)
         {
-            SMeter meter = _smeters.smeters[slice.Index];
-            meter.letter = slice.Letter;
-            meter.client = slice.Radio.GUIClients.FirstOrDefault(c => c.ClientHandle == slice.ClientHandle)?.Station ?? string.Empty;
-            meter.dbm = (int)Math.Round(dbm);
-            meter.sunit = SUnit(meter.dbm);
-            _meterService.UDPSmeterSend(_smeters);
+            lock (_smeters)
+            {
+                SMeter meter = _smeters.smeters[slice.Index];
+                meter.letter = slice.Letter;
+                meter.client = slice.Radio.GUIClients.FirstOrDefault(c => c.ClientHandle == slice.ClientHandle)?.Station ?? string.Empty;
+                meter.dbm = (int)Math.Round(dbm);
+                meter.sunit = SUnit(meter.dbm);
+                _meterService.UDPSmeterSend(_smeters);
+            }
         }
 
         /// <summary>

@@ -137,7 +137,7 @@ public class UDPMeterService
         newitem = new UDPMeterItem
         {
             MeterType = UDPMeterItem.MeterTypes.AmpTemp,
-            MeterName = "AmpTemperature",
+            MeterName = "AmpTemperatureF",
             Title = "Amp Temp",
             Units =  "F"
         };
@@ -147,7 +147,7 @@ public class UDPMeterService
         newitem = new UDPMeterItem
         {
             MeterType = UDPMeterItem.MeterTypes.PATemp,
-            MeterName = "PATemperature",
+            MeterName = "PATemperatureF",
             Title = "PA Temp",
             Units =  "F"
         };
