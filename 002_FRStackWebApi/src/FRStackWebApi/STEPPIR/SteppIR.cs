@@ -32,9 +32,9 @@ public class SteppIRBase : ISteppIR, INotifyPropertyChanged, IDisposable
     int followAnt = 0;
     ISteppIR.SteppIR_Dirs stepDir = ISteppIR.SteppIR_Dirs.FORWARD;
     /// <summary>
-    /// theCfg is static, so loading a configuration in one instance changes it for every instance.
+    /// Each instance holds the configuration loaded from its own setting (see ParseConfig).
     /// </summary>
-    static ISteppIR.SIrCom? theCfg = null;
+    ISteppIR.SIrCom? theCfg = null;
     Timer? pollTimer = null;
     static bool inRec = false;
     int lastFreq;
@@ -88,7 +88,7 @@ public class SteppIRBase : ISteppIR, INotifyPropertyChanged, IDisposable
 
     public bool IsConfigured()
     {
-        string? cfg = svcConfig.SteppIRComPort;
+        string? cfg = ID == 2 ? svcConfig.SteppIR2ComPort : svcConfig.SteppIRComPort;
         return !string.IsNullOrEmpty(cfg);
     }
     public bool IsValid => comport != null;
@@ -212,7 +212,7 @@ public class SteppIRBase : ISteppIR, INotifyPropertyChanged, IDisposable
 
     public ISteppIR.SIrCom? ParseConfig()
     {
-        string[]? strs = svcConfig.SteppIRComPort?.Split(',');
+        string[]? strs = (ID == 2 ? svcConfig.SteppIR2ComPort : svcConfig.SteppIRComPort)?.Split(',');
         // Exactly 9 comma-separated fields are required, otherwise null is returned. A bad number,
         // bool or enum name throws and reaches the caller. Enum names are matched
         // case-insensitively.

@@ -57,6 +57,9 @@ namespace FRStackWebApi.Services
 
             API.RadioAdded += OnRadioAdded;
             API.Init();
+            // Radios the library found before the handler was added.
+            foreach (Radio radio in API.RadioList)
+                OnRadioAdded(radio);
             try
             {
                 DateTime nextSecond = DateTime.MinValue;
@@ -132,9 +135,13 @@ namespace FRStackWebApi.Services
 
         private void OnSliceChanged(Slice slice)
         {
-            _networkService.UDPSend(slice);
-            foreach (SteppIRBase sir in _steppIRs)
-                sir.CheckSlice(slice);
+            // Called from the radio's thread and from the loop: one slice at a time.
+            lock (_networkService)
+            {
+                _networkService.UDPSend(slice);
+                foreach (SteppIRBase sir in _steppIRs)
+                    sir.CheckSlice(slice);
+            }
         }
 
         private void OnSMeter(Slice slice, float dbm)
