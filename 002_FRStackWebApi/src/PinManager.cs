@@ -89,18 +89,16 @@ internal sealed class PinManager
 				if (PttPin >= 0)
 				{
 					// Make sure the pin is not an output
-					PinMode pm = Controller.GetPinMode(PttPin);
 					// The transmit input pin has to be opened and must not be an output. The
 					// mirror pin below has to be opened and must be an output.
-					if (!OpenedPins.Contains(PttPin) || pm == PinMode.Output)
+					if (!OpenedPins.Contains(PttPin) || Controller.GetPinMode(PttPin) == PinMode.Output)
 					{
 						PttPin = -1;
 					}
 				}
 				if (MoxOutPin >= 0)
 				{
-					PinMode pm = Controller.GetPinMode(MoxOutPin);
-					if (!OpenedPins.Contains(MoxOutPin) || pm != PinMode.Output)
+					if (!OpenedPins.Contains(MoxOutPin) || Controller.GetPinMode(MoxOutPin) != PinMode.Output)
 					{
 						MoxOutPin = -1;
 					}
