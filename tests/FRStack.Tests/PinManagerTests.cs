@@ -5,17 +5,21 @@ namespace FRStack.Tests;
 
 /// <summary>PinManager over in-memory pins; its singleton is made anew for each test.</summary>
 [Collection("radio")]
-public class PinManagerTests
+public class PinManagerTests : IDisposable
 {
     readonly MemoryGpio gpio = new();
     readonly PinManager pins;
 
+    static PinManager Fresh() => (PinManager)Activator.CreateInstance(typeof(PinManager), nonPublic: true);
+
     public PinManagerTests()
     {
-        pins = PinManager.Instance = (PinManager)Activator.CreateInstance(typeof(PinManager), nonPublic: true);
+        pins = PinManager.Instance = Fresh();
         pins.Controller = new GpioController(gpio);
         pins.OpenedPins = new List<int>();
     }
+
+    public void Dispose() => PinManager.Instance = Fresh();
 
     /// <summary>Pin 17 an input, pin 27 an output, as GPIOPins has them.</summary>
     const string Pins17In27Out = "000000000000000001000000000" + "4";
