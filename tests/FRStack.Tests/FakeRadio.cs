@@ -76,14 +76,7 @@ public sealed class FakeRadio : IDisposable
     public string NextCommand(int ms = 5000) => commands.TryTake(out string command, ms) ? command : null;
 
     /// <summary>Waits for a command, passing over the others.</summary>
-    public void Expect(string command, int ms = 5000)
-    {
-        DateTime end = DateTime.Now.AddMilliseconds(ms);
-        while (DateTime.Now < end)
-            if (NextCommand((int)Math.Max(1, (end - DateTime.Now).TotalMilliseconds)) == command)
-                return;
-        Assert.Fail($"the radio did not get \"{command}\"");
-    }
+    public void Expect(string command, int ms = 5000) => Wait.For(NextCommand, c => c == command, $"the radio to get \"{command}\"", ms);
 
     public void Dispose()
     {
