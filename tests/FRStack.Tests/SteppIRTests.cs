@@ -115,4 +115,27 @@ public class SteppIRTests
             sir.Close();
         }
     }
+
+    [Fact]
+    public void AReopenThatFailsWhileAPollWaitsLeavesTheServiceRunning()
+    {
+        using var device = new Pty();
+        var config = new SvcConfigOptions { SteppIRComPort = $"{device.Path},9600,None,One,0,true,false,0,0" };
+        var sir = new SteppIR1(NullLogger<SteppIRController>.Instance, config);
+        try
+        {
+            // The first poll comes 3 s after opening and waits out a second after the last write.
+            Thread.Sleep(2800);
+            sir.setCalibrate();
+            Thread.Sleep(500);
+            config.SteppIRComPort = "/dev/no-such-port,9600,None,One,0,true,false,0,0";
+            sir.LoadConfig();
+            Thread.Sleep(1000);
+            Assert.False(sir.IsValid);
+        }
+        finally
+        {
+            sir.Close();
+        }
+    }
 }

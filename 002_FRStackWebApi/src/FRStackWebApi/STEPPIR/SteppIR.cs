@@ -391,13 +391,14 @@ public class SteppIRBase : ISteppIR, INotifyPropertyChanged, IDisposable
                 OnPropertyChanged(BuildConfig.di(1113499679));
 
                 // 'R' is sent before the first status poll. If that poll reports failure, the port
-                // is closed again and Open throws.
+                // is closed again and Open throws; otherwise polling goes on, answered or not.
                 setAutotrackState();
                 if (getStatus())
                 {
                     OnPropertyChanged(BuildConfig.di(1113499882));
                     OnPropertyChanged(BuildConfig.di(1113499896));
                     OnPropertyChanged(BuildConfig.di(1113499849));
+                    startTimer();
                     return;
                 }
             }
@@ -416,8 +417,12 @@ public class SteppIRBase : ISteppIR, INotifyPropertyChanged, IDisposable
                 if (IsValid)
                 {
                     getStatus();
-                    if (!shuttingdown)
-                        pollTimer.Change(3000, Timeout.Infinite);
+                    // Close and Open drop or replace the timer under this lock.
+                    lock (this)
+                    {
+                        if (!shuttingdown)
+                            pollTimer?.Change(3000, Timeout.Infinite);
+                    }
                 }
             }, null, 3000, Timeout.Infinite);
         }
@@ -569,8 +574,8 @@ public class SteppIRBase : ISteppIR, INotifyPropertyChanged, IDisposable
                         SendMessageInternal(lastFreq, lastSirDirs, lastCommand);
                     }
                 }
-                // Polling starts once no complete frame is left. startTimer does nothing if a
-                // timer already exists or shutdown has begun.
+                // Polling also starts once no complete frame is left. startTimer does nothing if
+                // a timer already exists or shutdown has begun.
                 if (idx <= 0)
                     startTimer();
             }
