@@ -63,7 +63,12 @@ public sealed class Pty : IDisposable
     public void Status(int freq, int flags, int stat)
     {
         int f = freq / 10;
-        master.Write(new byte[] { 0x40, 0x41, 0, (byte)(f >> 16), (byte)(f >> 8), (byte)f, (byte)flags, (byte)stat, (byte)'2', (byte)'5', 0x0D });
+        Send(0x40, 0x41, 0, (byte)(f >> 16), (byte)(f >> 8), (byte)f, (byte)flags, (byte)stat, (byte)'2', (byte)'5', 0x0D);
+    }
+
+    public void Send(params byte[] bytes)
+    {
+        master.Write(bytes);
         master.Flush();
     }
 

@@ -64,6 +64,23 @@ public class SteppIRTests
         service.Radio.Expect("transmit set inhibit=0");
     }
 
+    [Fact]
+    public void StatusAfterAStrayCarriageReturnIsRead()
+    {
+        using var device = new Pty();
+        SteppIR1 sir = Make<SteppIR1>($"{device.Path},9600,None,One,0,true,false,0,0", null);
+        try
+        {
+            device.Send(0x0D);
+            device.Status(7_100_000, 0x01, 0);
+            Wait.Until(() => sir.AntState == 1 && sir.StepFreq == 7_100_000, "the status");
+        }
+        finally
+        {
+            sir.Close();
+        }
+    }
+
     static T Make<T>(string com1, string com2) where T : SteppIRBase
     {
         var config = new SvcConfigOptions { SteppIRComPort = com1, SteppIR2ComPort = com2 };

@@ -460,9 +460,9 @@ public class SteppIRBase : ISteppIR, INotifyPropertyChanged, IDisposable
                         break;
                     }
                 }
-                // Only a CR at index 1 or later is taken as the end of a frame. Every pass parses
-                // one frame and then searches the rest of the buffer again.
-                while (idx > 0) // possible full packet
+                // A CR ends a frame, a lone CR included. Every pass parses one frame and then
+                // searches the rest of the buffer again.
+                while (idx >= 0) // possible full packet
                 {
                     waitingForStatus = false;
                     try
