@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using FRStackWebApi;
 using FRStackWebApi.Controllers;
@@ -77,6 +78,26 @@ public class SteppIRTests
         }
         finally
         {
+            sir.Close();
+        }
+    }
+
+    [Fact]
+    public void ManualFrequencyIsReadWithADecimalPointInAnyCulture()
+    {
+        using var device = new Pty();
+        SteppIR1 sir = Make<SteppIR1>($"{device.Path},9600,None,One,0,true,true,0,2", null);
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        try
+        {
+            device.Expect('R');
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            sir.setFreq("14.2");
+            Assert.Equal(new byte[] { 0x15, 0xAA, 0xE0 }, device.Expect('1')[3..6]);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
             sir.Close();
         }
     }

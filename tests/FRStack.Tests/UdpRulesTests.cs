@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using Flex.Smoothlake.FlexLib;
 using FRStackWebApi.Models;
@@ -103,13 +104,22 @@ public class UdpRulesTests
     }
 
     [Fact]
-    public void SwrUnderOneIsSentAsEmptyText()
+    public void SwrUnderOneIsSentAsEmptyTextAndOthersWithADecimalPointInAnyCulture()
     {
-        using var meters = new Meters();
-        meters.Send("14", "interlock state=TRANSMITTING", "meter SWR=0.8");
-        Assert.Equal("", (string)meters.Sent()["SWR"]);
-        meters.Send("12", "meter SWR=1.3");
-        Assert.Equal("1.3", (string)meters.Sent()["SWR"]);
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            using var meters = new Meters();
+            meters.Send("14", "interlock state=TRANSMITTING", "meter SWR=0.8");
+            Assert.Equal("", (string)meters.Sent()["SWR"]);
+            meters.Send("12", "meter SWR=1.3");
+            Assert.Equal("1.3", (string)meters.Sent()["SWR"]);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]

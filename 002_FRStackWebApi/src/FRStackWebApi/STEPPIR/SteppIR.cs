@@ -4,6 +4,7 @@ using System.Text;
 using System.Threading;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using Flex.Smoothlake.FlexLib;
 using FRStackWebApi.Models;
 using Microsoft.Extensions.Logging;
@@ -651,7 +652,7 @@ public class SteppIRBase : ISteppIR, INotifyPropertyChanged, IDisposable
         {
             if (IsValid && isFrstackTrackManual && !string.IsNullOrEmpty(freq))
             {
-                int ifreq = (int)Math.Floor(Convert.ToDouble(freq) * 1000000.0);
+                int ifreq = (int)Math.Floor(Convert.ToDouble(freq, CultureInfo.InvariantCulture) * 1000000.0);
                 StepFreq= ifreq;
                 SendMessage(ifreq, StepDir, (byte)'1');
             }

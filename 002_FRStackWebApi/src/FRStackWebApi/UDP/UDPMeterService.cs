@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -208,7 +209,7 @@ public class UDPMeterService
                     meter.meterLow = false;
                     // Values under 1 are not a valid SWR and are sent as an empty string, so the
                     // idle value 0 shows as blank.
-                    meter.Value = val < 1 ? string.Empty : String.Format("{0:0.0}", val);
+                    meter.Value = val < 1 ? string.Empty : String.Format(CultureInfo.InvariantCulture, "{0:0.0}", val);
                 }
             }
         }
@@ -240,7 +241,7 @@ public class UDPMeterService
 
                     meter.meterHigh = val >= 20 ? true : false;
                     meter.meterLow = false;
-                    meter.Value = String.Format("{0:0.0}", val);
+                    meter.Value = String.Format(CultureInfo.InvariantCulture, "{0:0.0}", val);
                 }
             }
         }
@@ -275,7 +276,7 @@ public class UDPMeterService
 
                     meter.meterHigh = val >= 120 ? true : false;
                     meter.meterLow = false;
-                    meter.Value = String.Format("{0:0.0}", val);
+                    meter.Value = String.Format(CultureInfo.InvariantCulture, "{0:0.0}", val);
                 }
             }
         }
@@ -409,7 +410,7 @@ public class UDPMeterService
 
                     meter.meterHigh = val >= 2.5f ? true : false;
                     meter.meterLow = false;
-                    meter.Value = val < 1f ? string.Empty : String.Format("{0:0.0}", val);
+                    meter.Value = val < 1f ? string.Empty : String.Format(CultureInfo.InvariantCulture, "{0:0.0}", val);
                 }
             }
         }
