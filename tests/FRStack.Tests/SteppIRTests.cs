@@ -66,7 +66,7 @@ public class SteppIRTests
     }
 
     [Fact]
-    public void StatusAfterAStrayCarriageReturnIsRead()
+    public void StatusIsReadAfterAStrayCarriageReturnAndWithCarriageReturnBytesInIt()
     {
         using var device = new Pty();
         SteppIR1 sir = Make<SteppIR1>($"{device.Path},9600,None,One,0,true,false,0,0", null);
@@ -75,6 +75,9 @@ public class SteppIRTests
             device.Send(0x0D);
             device.Status(7_100_000, 0x01, 0);
             Wait.Until(() => sir.AntState == 1 && sir.StepFreq == 7_100_000, "the status");
+            // 13,795,970 Hz is sent as 0x15 0x0D 0x0D: CR bytes inside the frame.
+            device.Status(13_795_970, 0x04, 0);
+            Wait.Until(() => sir.AntState == 4 && sir.StepFreq == 13_795_970, "the status holding CR bytes");
         }
         finally
         {

@@ -455,7 +455,9 @@ public class SteppIRBase : ISteppIR, INotifyPropertyChanged, IDisposable
                 int idx = -1;    // find cr
                 for (int ix = 0; ix < WorkingBytes.Count; ix++)
                 {
-                    if (WorkingBytes[ix] == 13)
+                    // A CR before index 10 may be a data byte of an 11-byte status frame: it ends
+                    // a frame only once 11 bytes are in and the 11th is not a CR.
+                    if (WorkingBytes[ix] == 13 && (ix >= 10 || (WorkingBytes.Count > 10 && WorkingBytes[10] != 13)))
                     {
                         idx = ix;
                         break;
@@ -517,7 +519,7 @@ public class SteppIRBase : ISteppIR, INotifyPropertyChanged, IDisposable
                     idx = -1;    // find cr
                     for (int ix = 0; ix < WorkingBytes.Count; ix++)
                     {
-                        if (WorkingBytes[ix] == 13)
+                        if (WorkingBytes[ix] == 13 && (ix >= 10 || (WorkingBytes.Count > 10 && WorkingBytes[10] != 13)))
                         {
                             idx = ix;
                             break;
