@@ -37,7 +37,7 @@ public class UdpRulesTests
     }
 
     [Fact]
-    public void UnchangedFrequenciesRepeatAtMostEveryTwoSeconds()
+    public void UnchangedPacketsRepeatAtMostEveryTwoSeconds()
     {
         using var fake = new FakeRadio();
         using var listener = new UdpListener();
@@ -50,15 +50,14 @@ public class UdpRulesTests
 
         service.UDPSend(slice);
         Assert.NotNull(listener.Next());
-        fake.Send("slice 0 mode=LSB");
-        Wait.Until(() => slice.DemodMode == "LSB", "the mode");
         service.UDPSend(slice);
         Assert.Null(listener.Next(300));
 
-        fake.Send("slice 0 RF_frequency=14.075");
-        Wait.Until(() => slice.Freq == 14.075, "the frequency");
+        // The frequency is the same, the mode is not: it goes out at once.
+        fake.Send("slice 0 mode=LSB");
+        Wait.Until(() => slice.DemodMode == "LSB", "the mode");
         service.UDPSend(slice);
-        Assert.Contains("\"f\":1407500,", listener.Next());
+        Assert.Contains("\"m\":\"LSB\"", listener.Next(300));
 
         Thread.Sleep(2100);
         service.UDPSend(slice);

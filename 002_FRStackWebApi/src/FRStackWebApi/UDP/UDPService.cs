@@ -172,6 +172,7 @@ namespace FRStackWebApi.UDP
         {
             public int freqKey;
             public int txFreqKey;
+            public string packet;
             public DateTime expiresAt;
         }
 
@@ -358,23 +359,22 @@ namespace FRStackWebApi.UDP
                 // becomes 1407412.
                 int freq = (int)Math.Floor(s.Freq * 100000.0);
                 int txfreq = (int)Math.Floor((s.TXOffsetFreq + s.Freq) * 100000.0);
-                ThrottleEntry sl = null;
-                if (sliceslast.ContainsKey(index))
-                {
-                    sl = sliceslast[index];
-                    // Only the frequency and transmit frequency are compared, so a slice whose two
-                    // frequencies are unchanged sends at most once every 2 seconds, even if its
-                    // mode, antenna or MOX state changes inside that window.
-                    if ((sl.freqKey == freq) && (sl.txFreqKey == txfreq) && sl.expiresAt > DateTime.Now) { return; }
-                }
-                // The entry is refreshed before the packet is built and sent, so a send that
-                // throws still holds back repeats for the next 2 seconds.
-                if (sl == null) { sliceslast.Add(index, new ThrottleEntry() { freqKey = freq, txFreqKey = txfreq, expiresAt = DateTime.Now.AddSeconds(2.0) }); }
-                else { sl.freqKey = freq; sl.txFreqKey=txfreq; sl.expiresAt = DateTime.Now.AddSeconds(2.0); }
                 // The JSON is assembled by hand. "ra", "ai" and "ts"/"mx" are left out when their
                 // value is 0, "md" is sent as a quoted string while "mx" is a bare boolean, and
                 // "ct" is always null.
                 string str = $"{{\"s\":\"{station}\",\"i\":{index},\"f\":{freq},\"tx\":{txfreq},\"m\":\"{mode}\",\"md\":\"{(ismoxradio ? "true" : "false")}\"{(rxAnt <= 0 ? string.Empty : $",\"ra\":{rxAnt}")}{(activeslice <= 0 ? string.Empty : $",\"ai\":{activeslice}")}{(transmitslice <= 0 ? string.Empty : $",\"ts\":{transmitslice},\"mx\":{(ismox ? "true" : "false")}")},\"ct\":null}}";
+                ThrottleEntry sl = null;
+                if (sliceslast.ContainsKey(index))
+                {
+                    sl = sliceslast[index];
+                    // A slice whose packet is unchanged is sent at most once every 2 seconds; a
+                    // change of frequency, mode, antenna or MOX state goes out at once.
+                    if ((sl.freqKey == freq) && (sl.txFreqKey == txfreq) && (sl.packet == str) && sl.expiresAt > DateTime.Now) { return; }
+                }
+                // The entry is refreshed before the packet is sent, so a send that throws still
+                // holds back repeats for the next 2 seconds.
+                if (sl == null) { sliceslast.Add(index, new ThrottleEntry() { freqKey = freq, txFreqKey = txfreq, packet = str, expiresAt = DateTime.Now.AddSeconds(2.0) }); }
+                else { sl.freqKey = freq; sl.txFreqKey=txfreq; sl.packet = str; sl.expiresAt = DateTime.Now.AddSeconds(2.0); }
                 byte[] buffer = Encoding.UTF8.GetBytes(str);
                 if (_logger.IsEnabled(LogLevel.Debug))
                 {
