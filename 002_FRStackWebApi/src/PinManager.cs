@@ -90,15 +90,16 @@ internal sealed class PinManager
 				{
 					// Make sure the pin is not an output
 					// The transmit input pin has to be opened and must not be an output. The
-					// mirror pin below has to be opened and must be an output.
-					if (!OpenedPins.Contains(PttPin) || Controller.GetPinMode(PttPin) == PinMode.Output)
+					// mirror pin below has to be opened and must be an output. Without a driver
+					// string no pin is opened.
+					if (OpenedPins?.Contains(PttPin) != true || Controller.GetPinMode(PttPin) == PinMode.Output)
 					{
 						PttPin = -1;
 					}
 				}
 				if (MoxOutPin >= 0)
 				{
-					if (!OpenedPins.Contains(MoxOutPin) || Controller.GetPinMode(MoxOutPin) != PinMode.Output)
+					if (OpenedPins?.Contains(MoxOutPin) != true || Controller.GetPinMode(MoxOutPin) != PinMode.Output)
 					{
 						MoxOutPin = -1;
 					}

@@ -77,5 +77,9 @@ public class PinManagerTests : IDisposable
         Assert.Equal((-1, -1), (pins.PttPin, pins.MoxOutPin));
         pins.Initialize(Pins17In27Out, "27,17");
         Assert.Equal((-1, -1), (pins.PttPin, pins.MoxOutPin));
+
+        PinManager unopened = Fresh();
+        unopened.Initialize("", "17,27");
+        Assert.Equal((-1, -1), (unopened.PttPin, unopened.MoxOutPin));
     }
 }
