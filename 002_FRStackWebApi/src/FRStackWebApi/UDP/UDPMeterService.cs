@@ -686,7 +686,7 @@ public class UDPMeterService
 
         close();
 
-        UdpClient[] newClients = new UdpClient[1];
+        UdpClient[] newClients = new UdpClient[cfg.ips.Length];
         int connected = 0;
 
         int i2;
