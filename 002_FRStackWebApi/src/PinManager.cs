@@ -174,9 +174,8 @@ internal sealed class PinManager
 		Controller.Read(pins);
 		foreach (var pin in pins)
 		{
-			// The comma is placed after the number only once the buffer is non-empty, so the first
-			// entry has none and each later entry carries a trailing one, e.g. "04""17",.
-			sb.AppendFormat("\"{0:d2}\"{1}", pin.PinNumber, sb.Length > 0 ? "," : string.Empty);
+			// Each entry after the first is preceded by a comma, e.g. "04","17".
+			sb.AppendFormat("{1}\"{0:d2}\"", pin.PinNumber, sb.Length > 0 ? "," : string.Empty);
 			sbs.Append(pin.PinValue == PinValue.High ? "1" : "0");
 			// Pins are read in list order and each one shifts the total left, so the first pin
 			// ends up as the highest bit. With pins 4,17,22 reading High,Low,High, val is "101"
@@ -207,7 +206,7 @@ internal sealed class PinManager
 		int ival = 0;
 		foreach (var pin in pins)
 		{
-			sb.AppendFormat("\"{0:d2}\"{1}", pin.PinNumber, sb.Length > 0 ? "," : string.Empty);
+			sb.AppendFormat("{1}\"{0:d2}\"", pin.PinNumber, sb.Length > 0 ? "," : string.Empty);
 			sbs.Append(pin.PinValue == PinValue.High ? "1" : "0");
 			ival = (ival << 1) + (pin.PinValue == PinValue.High ? 1 : 0);
 		}

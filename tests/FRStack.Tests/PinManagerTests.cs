@@ -1,5 +1,6 @@
 using System.Device.Gpio;
 using Flex.Smoothlake.FlexLib;
+using Util;
 
 namespace FRStack.Tests;
 
@@ -54,7 +55,7 @@ public class PinManagerTests : IDisposable
     }
 
     [Fact]
-    public void ConfigurePinsOpensADigitAPosition()
+    public void ConfigurePinsOpensADigitAPositionAndReadPinsReadsThemInOrder()
     {
         gpio.Levels[4] = PinValue.High;
         pins.ConfigurePins("123456x7 1");
@@ -62,6 +63,8 @@ public class PinManagerTests : IDisposable
         Assert.Equal(new[] { PinMode.Input, PinMode.InputPullDown, PinMode.InputPullUp, PinMode.Output, PinMode.Output, PinMode.Output },
             Enumerable.Range(0, 6).Select(pins.Controller.GetPinMode));
         Assert.Equal((PinValue.Low, PinValue.High), (gpio.Levels[4], gpio.Levels[5]));
+        PinReading read = pins.ReadPins();
+        Assert.Equal(("\"00\",\"01\",\"02\",\"03\",\"04\",\"05\",\"09\"", "0000010", 2), (read.pin, read.val, read.ival));
         Assert.Throws<ArgumentException>(() => pins.ConfigurePins(""));
     }
 
