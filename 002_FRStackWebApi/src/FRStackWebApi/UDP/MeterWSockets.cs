@@ -101,12 +101,18 @@ namespace FRStackWebApi.UDP
                 }
 
                 // Encoded once; every client gets the same bytes as one complete text frame. A
-                // failing SendAsync propagates and skips the remaining clients.
+                // client whose send fails is passed over; its receive loop removes it.
                 byte[] buf = UTF8Encoding.UTF8.GetBytes(msg);
 
                 foreach (var s in clients)
                 {
-                    await s.socket.SendAsync(new ArraySegment<byte>(buf), WebSocketMessageType.Text, true, CancellationToken.None);
+                    try
+                    {
+                        await s.socket.SendAsync(new ArraySegment<byte>(buf), WebSocketMessageType.Text, true, CancellationToken.None);
+                    }
+                    catch
+                    {
+                    }
                 }
             }
         }

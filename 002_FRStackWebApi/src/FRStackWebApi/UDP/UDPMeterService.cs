@@ -499,7 +499,8 @@ public class UDPMeterService
 
     private void OnAmplifierRemoved(Flex.Smoothlake.FlexLib.Amplifier amp)
     {
-        UpdateAmplifierMeters(amp);
+        if (amp == _amp)
+            UpdateAmplifierMeters(null);
     }
 
 
@@ -717,6 +718,7 @@ public class UDPMeterService
                 }
             } catch (Exception e) {
                 _logger.LogError(e,$"UDPMeterService: Failed to connect to UDP Meter Client (i={i2})");
+                newClients[i2].Close();
                 newClients[i2] = null;
             }
         }

@@ -250,6 +250,7 @@ namespace FRStackWebApi.UDP
                         _logger.LogError(ex, $"Error connecting user {i}: This probably means the service will not work.");
                         // A slot that failed stays null and is skipped by every send, so the other
                         // destinations keep working.
+                        udpClient[i].Close();
                         udpClient[i] = null;
                     }
                 }
