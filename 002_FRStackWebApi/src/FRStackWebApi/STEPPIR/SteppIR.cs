@@ -440,6 +440,13 @@ public class SteppIRBase : ISteppIR, INotifyPropertyChanged, IDisposable
     List<byte> WorkingBytes = new();
     DateTime lastStatusRead = DateTime.MinValue;
     int sendidx = 0;
+    /// <summary>
+    /// A CR before index 10 may be a data byte of an 11-byte status frame: it ends a frame only
+    /// once 11 bytes are in and the 11th is not a CR.
+    /// </summary>
+    private bool EndsFrame(int ix) =>
+        WorkingBytes[ix] == 13 && (ix >= 10 || (WorkingBytes.Count > 10 && WorkingBytes[10] != 13));
+
     private void Sport_DataReceived(object sender, SerialDataReceivedEventArgs e)
     {
         // inRec is static, so this guard is shared by every instance. Bytes that arrive while it
@@ -455,9 +462,7 @@ public class SteppIRBase : ISteppIR, INotifyPropertyChanged, IDisposable
                 int idx = -1;    // find cr
                 for (int ix = 0; ix < WorkingBytes.Count; ix++)
                 {
-                    // A CR before index 10 may be a data byte of an 11-byte status frame: it ends
-                    // a frame only once 11 bytes are in and the 11th is not a CR.
-                    if (WorkingBytes[ix] == 13 && (ix >= 10 || (WorkingBytes.Count > 10 && WorkingBytes[10] != 13)))
+                    if (EndsFrame(ix))
                     {
                         idx = ix;
                         break;
@@ -519,7 +524,7 @@ public class SteppIRBase : ISteppIR, INotifyPropertyChanged, IDisposable
                     idx = -1;    // find cr
                     for (int ix = 0; ix < WorkingBytes.Count; ix++)
                     {
-                        if (WorkingBytes[ix] == 13 && (ix >= 10 || (WorkingBytes.Count > 10 && WorkingBytes[10] != 13)))
+                        if (EndsFrame(ix))
                         {
                             idx = ix;
                             break;
@@ -579,8 +584,7 @@ public class SteppIRBase : ISteppIR, INotifyPropertyChanged, IDisposable
                 }
                 // Polling also starts once no complete frame is left. startTimer does nothing if
                 // a timer already exists or shutdown has begun.
-                if (idx <= 0)
-                    startTimer();
+                startTimer();
             }
             finally { inRec = false; }
         }
