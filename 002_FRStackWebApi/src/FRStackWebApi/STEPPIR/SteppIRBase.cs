@@ -152,12 +152,7 @@ public class SteppIRBase : ISteppIR, INotifyPropertyChanged, IDisposable
 
     public string DispSliceFreq
     {
-        get
-        {
-            double dfreq = sliceFreq / 1000000.0;
-            string str = dfreq.ToString(BuildConfig.di(1113497117));
-            return str;
-        }
+        get => (sliceFreq / 1000000.0).ToString(BuildConfig.di(1113497117));
     }
     public bool Autotrack
     {
@@ -258,7 +253,7 @@ public class SteppIRBase : ISteppIR, INotifyPropertyChanged, IDisposable
     /// <summary>
     /// Without a configuration the antenna is treated as a beam.
     /// </summary>
-    public bool IsBeam => theCfg == null ? true : (theCfg.antType & 1) == 0;
+    public bool IsBeam => theCfg == null || (theCfg.antType & 1) == 0;
 
     public string BeamVertStr => IsBeam ? BuildConfig.di(1113500084) : BuildConfig.di(1113500069);
 
@@ -370,12 +365,9 @@ public class SteppIRBase : ISteppIR, INotifyPropertyChanged, IDisposable
             if (theCfg == null || string.IsNullOrEmpty(theCfg.port))
                 throw new ApplicationException(BuildConfig.di(1113499700));
 
-            string port;
-            SerialPort sport;
             if (comport == null)
             {
-                port = theCfg.port;
-                sport = new SerialPort(port);
+                SerialPort sport = new SerialPort(theCfg.port);
 
                 sport.BaudRate = theCfg.baudRate;
                 sport.Parity = theCfg.parity;
@@ -489,7 +481,7 @@ public class SteppIRBase : ISteppIR, INotifyPropertyChanged, IDisposable
                         if (res.Count == 11)
                         {
                             // update step freq & pointing dir
-                            int freq = (((((res[3] << 16) + (res[4] << 8)) + res[5]) * 10));
+                            int freq = ((res[3] << 16) + (res[4] << 8) + res[5]) * 10;
                             // A zero frequency in the status leaves StepFreq as it was.
                             if (freq > 0)
                                 StepFreq = freq;
@@ -497,12 +489,12 @@ public class SteppIRBase : ISteppIR, INotifyPropertyChanged, IDisposable
                             Autotrack = (stat & 0x04) != 0;
                             // The top three status bits select the direction. Any other
                             // combination leaves StepDir unchanged.
-                            switch (stat & 0xE0)
+                            switch ((ISteppIR.SteppIR_Dirs)(stat & 0xE0))
                             {
-                                case 0: StepDir = ISteppIR.SteppIR_Dirs.FORWARD; break;
-                                case 32: StepDir = ISteppIR.SteppIR_Dirs.THREEFOUR; break;
-                                case 64: StepDir = ISteppIR.SteppIR_Dirs.REVERSE;  break;
-                                case 128: StepDir = ISteppIR.SteppIR_Dirs.BIDIR;  break;
+                                case ISteppIR.SteppIR_Dirs.FORWARD: StepDir = ISteppIR.SteppIR_Dirs.FORWARD; break;
+                                case ISteppIR.SteppIR_Dirs.THREEFOUR: StepDir = ISteppIR.SteppIR_Dirs.THREEFOUR; break;
+                                case ISteppIR.SteppIR_Dirs.REVERSE: StepDir = ISteppIR.SteppIR_Dirs.REVERSE;  break;
+                                case ISteppIR.SteppIR_Dirs.BIDIR: StepDir = ISteppIR.SteppIR_Dirs.BIDIR;  break;
                             }
                             AntState = res[6];
                             StepVersion = $"{(char)res[8]}{(char)res[9]}";
