@@ -33,13 +33,13 @@ public class UDPMeterService
     private Radio _radio = null;
     private StrictPeakTracker amp_swr_filter = new StrictPeakTracker();
     private StrictPeakTracker pa_current_filter = new StrictPeakTracker();
-    private StrictPeakTracker pa_voltage_filter = new StrictPeakTracker();
+    private StrictPeakTracker fwd_power_filter = new StrictPeakTracker();
     private StrictPeakTracker swr_filter = new StrictPeakTracker();
-    private StrictPeakTracker signalStrength_filter = new StrictPeakTracker();
-    private StrictPeakTracker alcFilt = new StrictPeakTracker();
+    private StrictPeakTracker rev_power_filter = new StrictPeakTracker();
+    private StrictPeakTracker amp_fwd_power_filter = new StrictPeakTracker();
     private Flex.Smoothlake.FlexLib.Amplifier _amp = null;
 
-    private DateTime amplifierCountdown = DateTime.MinValue;
+    private DateTime nextForcedSend = DateTime.MinValue;
     public UDPMeterService(SvcConfigOptions svccfg, ILogger<UDPMeterService> logger)
     {
         svcConfig = svccfg;
@@ -205,7 +205,7 @@ public class UDPMeterService
                     else
                         val = swr_filter.Update(val);
 
-                    meter.meterHigh = val >= 2.5f ? true : false;
+                    meter.meterHigh = val >= 2.5f;
                     meter.meterLow = false;
                     // Values under 1 are not a valid SWR and are sent as an empty string, so the
                     // idle value 0 shows as blank.
@@ -234,12 +234,12 @@ public class UDPMeterService
                     if (fradio.InterlockState != InterlockState.Transmitting)
                     {
                         val = 0;
-                        signalStrength_filter.Reset();
+                        rev_power_filter.Reset();
                     }
                     else
-                        val = signalStrength_filter.Update(val);
+                        val = rev_power_filter.Update(val);
 
-                    meter.meterHigh = val >= 20 ? true : false;
+                    meter.meterHigh = val >= 20;
                     meter.meterLow = false;
                     meter.Value = String.Format(CultureInfo.InvariantCulture, "{0:0.0}", val);
                 }
@@ -264,17 +264,17 @@ public class UDPMeterService
                     if (fradio.InterlockState != InterlockState.Transmitting)
                     {
                         val = 0;
-                        pa_voltage_filter.Reset();
+                        fwd_power_filter.Reset();
                     }
                     else
                     {
                         // The value is clamped to 120 before filtering, and the high flag fires at
                         // exactly 120. A clamped reading is therefore always flagged.
                         if (val > 120) val = 120;
-                        val = pa_voltage_filter.Update(val);
+                        val = fwd_power_filter.Update(val);
                     }
 
-                    meter.meterHigh = val >= 120 ? true : false;
+                    meter.meterHigh = val >= 120;
                     meter.meterLow = false;
                     meter.Value = String.Format(CultureInfo.InvariantCulture, "{0:0.0}", val);
                 }
@@ -292,8 +292,8 @@ public class UDPMeterService
                 {
                     UDPMeterItem meter = mtrs[1];
 
-                    meter.meterHigh = value >= 70 ? true : false;
-                    meter.meterLow = value <= 0 ? true : false;
+                    meter.meterHigh = value >= 70;
+                    meter.meterLow = value <= 0;
                     meter.Value = String.Format("{0:0}", value);
 
                     UDPMeterItem meterF = mtrs[10];       // Far
@@ -301,7 +301,7 @@ public class UDPMeterService
                     // Fahrenheit meter so both agree. For example, 70 °C becomes 158 °F.
                     meterF.meterHigh = meter.meterHigh;
                     meterF.meterLow = meter.meterLow;
-                    float valf = (float)(value * 9 / 5 + 32);
+                    float valf = value * 9 / 5 + 32;
                     meterF.Value = String.Format("{0:0}", valf);
                 }
             }
@@ -309,7 +309,7 @@ public class UDPMeterService
     }
 
 
-    private void OnVolsDataReady(float value)
+    private void OnVoltsDataReady(float value)
     {
         List<UDPMeterItem> mtrs = meters;
         if( mtrs != null && value != float.NaN)
@@ -318,8 +318,8 @@ public class UDPMeterService
                 if (mtrs.Count > 0)
                 {
                     UDPMeterItem meter = mtrs[0];
-                    meter.meterHigh = value >= 15 ? true : false;
-                    meter.meterLow = value <= 12 ? true : false;
+                    meter.meterHigh = value >= 15;
+                    meter.meterLow = value <= 12;
                     // The value is formatted with no decimals, so 13.8 V is sent as "14".
                     meter.Value = String.Format("{0:0}", value);
                 }
@@ -336,14 +336,14 @@ public class UDPMeterService
                 {
                     UDPMeterItem meter = mtrs[8];
 
-                    meter.meterHigh = value >= 70 ? true : false;
-                    meter.meterLow = value <= 0 ? true : false;
+                    meter.meterHigh = value >= 70;
+                    meter.meterLow = value <= 0;
                     meter.Value = String.Format("{0:0}", value);
 
                     UDPMeterItem meterF = mtrs[9];       // Far
                     meterF.meterHigh = meter.meterHigh;
                     meterF.meterLow = meter.meterLow;
-                    float valf = (float)(value * 9 / 5 + 32);
+                    float valf = value * 9 / 5 + 32;
                     meterF.Value = String.Format("{0:0}", valf);
                 }
             }
@@ -363,7 +363,7 @@ public class UDPMeterService
                     float val = (float)Math.Round(value,0);
                     val = pa_current_filter.Update(val);
 
-                    meter.meterHigh = val >= 60 ? true : false;
+                    meter.meterHigh = val >= 60;
                     meter.meterLow = false;
                     meter.Value = String.Format("{0:0}", val);
                 }
@@ -388,7 +388,7 @@ public class UDPMeterService
         List<UDPMeterItem> mtrs = meters;
         if( mtrs != null && value != float.NaN)
         {
-            double realpwr = reflect_power_to_swr(value);
+            double swr = reflect_power_to_swr(value);
 
             lock (mtrs) {
                 if (mtrs.Count > 7)
@@ -396,9 +396,9 @@ public class UDPMeterService
                     UDPMeterItem meter = mtrs[7];
 
                     if (fradio.InterlockState != InterlockState.Transmitting)
-                        realpwr = 0;
+                        swr = 0;
 
-                    float val = (float)Math.Round(realpwr,1);
+                    float val = (float)Math.Round(swr,1);
 
                     if (fradio.InterlockState != InterlockState.Transmitting)
                     {
@@ -408,7 +408,7 @@ public class UDPMeterService
                     else
                         val = amp_swr_filter.Update(val);                    
 
-                    meter.meterHigh = val >= 2.5f ? true : false;
+                    meter.meterHigh = val >= 2.5f;
                     meter.meterLow = false;
                     meter.Value = val < 1f ? string.Empty : String.Format(CultureInfo.InvariantCulture, "{0:0.0}", val);
                 }
@@ -436,7 +436,7 @@ public class UDPMeterService
 
                     if (fradio.InterlockState != InterlockState.Transmitting)
                     {
-                        alcFilt.Reset();
+                        amp_fwd_power_filter.Reset();
                     }
                     else
                     {
@@ -446,10 +446,10 @@ public class UDPMeterService
                             vald = (sender.Units == MeterUnits.Dbm ? Math.Pow(10,(value-30)/10) : value);
 
                         val = (float)Math.Round(vald,0);
-                        val = alcFilt.Update(val);
+                        val = amp_fwd_power_filter.Update(val);
                     }
 
-                    meter.meterHigh = val >= hithr ? true : false;
+                    meter.meterHigh = val >= hithr;
                     meter.meterLow = false;
                     meter.Value = String.Format("{0:0}", val);
                 }
@@ -471,7 +471,7 @@ public class UDPMeterService
                 {
                     _radio.AmplifierAdded -= OnAmplifierAdded;
                     _radio.AmplifierRemoved -= OnAmplifierRemoved;
-                    _radio.VoltsDataReady -= this.OnVolsDataReady;
+                    _radio.VoltsDataReady -= this.OnVoltsDataReady;
                     _radio.PATempDataReady -= this.OnPATempDataReady;
                     _radio.ForwardPowerDataReady -= this.OnForwardPowerDataReady;
                     _radio.ReflectedPowerDataReady -= this.OnReflectedPowerDataReady;
@@ -482,7 +482,7 @@ public class UDPMeterService
 
                 if (_radio!=null)
                 {
-                    _radio.VoltsDataReady += this.OnVolsDataReady;
+                    _radio.VoltsDataReady += this.OnVoltsDataReady;
                     _radio.PATempDataReady += this.OnPATempDataReady;
                     _radio.ForwardPowerDataReady += this.OnForwardPowerDataReady;
                     _radio.ReflectedPowerDataReady += OnReflectedPowerDataReady;
@@ -690,36 +690,35 @@ public class UDPMeterService
         UdpClient[] newClients = new UdpClient[cfg.ips.Length];
         int connected = 0;
 
-        int i2;
-        for (i2 = 0; i2 < cfg.ips.Length; i2++){
+        for (int i = 0; i < cfg.ips.Length; i++){
 
-            IPAddress ip = cfg.ips[i2];
+            IPAddress ip = cfg.ips[i];
 
             // Entries with no address, a disabled flag or a port of 0 or less are skipped, which
             // leaves their slot null.
-            if (ip == IPAddress.None || cfg.enabled[i2] == false || cfg.ports[i2] <= 0)
+            if (ip == IPAddress.None || cfg.enabled[i] == false || cfg.ports[i] <= 0)
                 continue;
 
             // Connect on a UDP client only fixes the default destination, with no handshake.
             // EnableBroadcast allows a broadcast address as that destination.
-            newClients[i2] = new UdpClient { EnableBroadcast = true };
+            newClients[i] = new UdpClient { EnableBroadcast = true };
 
-            var endPoint = new IPEndPoint(ip, cfg.ports[i2]);
+            var endPoint = new IPEndPoint(ip, cfg.ports[i]);
 
             try
             {
-                newClients[i2].Connect(endPoint);
+                newClients[i].Connect(endPoint);
 
                 _logger.LogInformation($"UDPClient Connected: {endPoint.ToString()}");
 
-                if (newClients[i2].Client.Connected)
+                if (newClients[i].Client.Connected)
                 {
                     connected++;
                 }
             } catch (Exception e) {
-                _logger.LogError(e,$"UDPMeterService: Failed to connect to UDP Meter Client (i={i2})");
-                newClients[i2].Close();
-                newClients[i2] = null;
+                _logger.LogError(e,$"UDPMeterService: Failed to connect to UDP Meter Client (i={i})");
+                newClients[i].Close();
+                newClients[i] = null;
             }
         }
 
@@ -803,9 +802,9 @@ public class UDPMeterService
 
             // Every 10 seconds all meters are sent, changed or not, so a listener that joins late
             // gets the full state within that time.
-            if( amplifierCountdown < DateTime.Now){
+            if( nextForcedSend < DateTime.Now){
                 forceSend = true;
-                amplifierCountdown = DateTime.Now.AddSeconds(10);
+                nextForcedSend = DateTime.Now.AddSeconds(10);
             }
 
             var mtrs = meters;
