@@ -36,7 +36,7 @@ internal sealed class PinManager
 	//
 	// C O N S T R U C T O R
 
-	protected PinManager()
+	private PinManager()
 	{
 		// Leave private to prevent instance creation.
 	}
@@ -183,8 +183,7 @@ internal sealed class PinManager
 			ival = (ival << 1) + (pin.PinValue == PinValue.High ? 1 : 0);
 		}
 
-		PinReading ret = new() { pin = sb.ToString(), val = sbs.ToString(), ival = ival };
-		return ret;
+		return new PinReading { pin = sb.ToString(), val = sbs.ToString(), ival = ival };
 	}
 
 	// Read from selected pins.
@@ -211,8 +210,7 @@ internal sealed class PinManager
 			ival = (ival << 1) + (pin.PinValue == PinValue.High ? 1 : 0);
 		}
 
-		PinReading ret = new() { pin = sb.ToString(), val = sbs.ToString(), ival = ival };
-		return ret;
+		return new PinReading { pin = sb.ToString(), val = sbs.ToString(), ival = ival };
 	}
 
 	// Read an individual pin...
@@ -226,8 +224,7 @@ internal sealed class PinManager
 		}
 
 		var val = Controller.Read(pin);
-		PinReading ret = new() { pin = pin.ToString(), val = val == PinValue.High ? "1" : "0", ival = val == PinValue.High ? 1 : 0 };
-		return ret;
+		return new PinReading { pin = pin.ToString(), val = val == PinValue.High ? "1" : "0", ival = val == PinValue.High ? 1 : 0 };
 	}
 
 
@@ -236,8 +233,7 @@ internal sealed class PinManager
 		Controller.Write(pins);
 		// The return value comes from reading the pins back after the write, and that read-back
 		// throws for any pin that was never opened.
-		PinReading ret = ReadPins(pins);
-		return ret;
+		return ReadPins(pins);
 	}
 
 	public PinReading WritePin(int pin, bool state)
@@ -249,8 +245,7 @@ internal sealed class PinManager
 		}
 		Controller.Write(pin, state ? PinValue.High : PinValue.Low);
 		var val = Controller.Read(pin);
-		PinReading ret = new() { pin = pin.ToString(), val = val == PinValue.High ? "1" : "0", ival = val == PinValue.High ? 1 : 0 };
-		return ret;
+		return new PinReading { pin = pin.ToString(), val = val == PinValue.High ? "1" : "0", ival = val == PinValue.High ? 1 : 0 };
 	}
 
 	public void ConfigurePins(string strGIO)
@@ -261,20 +256,16 @@ internal sealed class PinManager
 		}
 
 		// Each character position is a pin number, its digit gives the pin mode.
-		int pnum;
 		// The pin number is the character's position in the string, starting at zero, so "1040"
 		// opens pin 0 as input and pin 2 as output. Characters outside 1 to 6 skip that position
 		// but still count toward it.
 		for (int pin = -1, ptr = 0; ptr < strGIO.Length; ptr++)
 		{
 			pin++;
-			pnum = -1;
-			if (int.TryParse(strGIO.Substring(ptr, 1), out pnum) && pnum >= 1 && pnum <= 6)
+			if (int.TryParse(strGIO.Substring(ptr, 1), out int modeDigit) && modeDigit >= 1 && modeDigit <= 6)
 			{
-				int ichr = pnum;
-
-				PinMode pm = 0;     // Input
-				switch (ichr)
+				PinMode pm = PinMode.Input;
+				switch (modeDigit)
 				{
 					case 2:
 						pm = PinMode.InputPullDown;
@@ -299,22 +290,21 @@ internal sealed class PinManager
 					Controller.OpenPin(pin);
 				}
 				// Configure as an Input or an Output...
-				PinMode curr_pm = Controller.GetPinMode(pin);
-				if (!(curr_pm == pm))
+				if (Controller.GetPinMode(pin) != pm)
 				{
 					Controller.SetPinMode(pin, pm);
 				}
 
 				// Preset the Output default
-				if (pm == PinMode.Output && ichr > 4)
+				if (pm == PinMode.Output && modeDigit > 4)
 				{
 					PinValue curr_pinValue = Controller.Read(pin);
-					if (ichr == 5 && curr_pinValue == PinValue.High)
+					if (modeDigit == 5 && curr_pinValue == PinValue.High)
 					{
 						// Preset as off
 						Controller.Write(pin, PinValue.Low);
 					}
-					else if (ichr == 6 && curr_pinValue == PinValue.Low)
+					else if (modeDigit == 6 && curr_pinValue == PinValue.Low)
 					{
 						// Preset as on
 						Controller.Write(pin, PinValue.High);
