@@ -3,7 +3,7 @@
 # mount namespace /proc/cpuinfo names a Pi 3 B board and /dev/gpiomem is a register file that
 # gpioemu.py keeps in step; libgpiod.so.2 is a stand-in too. Nothing is created in the host's /dev.
 #
-#   stubs/gpio/pi.sh dotnet run --project 002_FRStackWebApi/src/FRStackWebApi -- ...
+#   stubs/gpio/pi.sh dotnet run --project FRStackWebApi/src/FRStackWebApi -- ...
 #   python3 stubs/gpio/gpioemu.py set 17 1 | show     (from another terminal)
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
