@@ -28,7 +28,7 @@ namespace FRStackWebApi.UDP
         {
             // True only for the four Amp types. A combined mask matches none of them and gives
             // false.
-            get { return (MeterType == MeterTypes.AmpAmp || MeterType == MeterTypes.AmpPowerFwd || MeterType == MeterTypes.AmpSWR || MeterType == MeterTypes.AmpTemp);  }
+            get { return MeterType == MeterTypes.AmpAmp || MeterType == MeterTypes.AmpPowerFwd || MeterType == MeterTypes.AmpSWR || MeterType == MeterTypes.AmpTemp; }
         }
 
         // our schema meter types...
